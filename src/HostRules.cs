@@ -14,7 +14,7 @@ namespace EnvoysOfOdin
         private static Dictionary<string, string> Defaults()
         {
             var d = new Dictionary<string, string>();
-            foreach (var t in RecipeText.BiomeStones) { d[t.Power] = t.Fallback; }
+            foreach (var t in RecipeText.BiomeStones) { d[t.key] = t.whole; }
             return d;
         }
 

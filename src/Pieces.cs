@@ -29,7 +29,7 @@ namespace EnvoysOfOdin
         private static string applied;
 
         private static readonly Dictionary<string, string> DefaultStoneRecipes =
-            RecipeText.BiomeStones.ToDictionary(s => s.Power, s => s.Fallback);
+            RecipeText.BiomeStones.ToDictionary(s => s.key, s => s.whole);
 
         internal static bool IsStone(Piece piece)
         {
