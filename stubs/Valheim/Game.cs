@@ -224,7 +224,7 @@ public class Player : Humanoid
     public override void Message(MessageHud.MessageType type, string msg) { if (this == m_localPlayer) Game.Print($"[{type}] {Localization.instance.Localize(msg)}"); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnSpawned() => Game.Say($"{Game.instance.GetPlayerProfile().GetName()} spawned at {transform.position} ({WorldGenerator.instance.GetBiome(transform.position.x, transform.position.z)})");
+    public void OnSpawned() => Game.Say($"{Game.instance.GetPlayerProfile().GetName()} spawned at {Game.Where(transform.position)}");
 
     // A ghost of the selected piece at the spot: a copy that never wakes.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -369,6 +369,16 @@ public class Game : MonoBehaviour
 
     public static void Print(string text) { lock (Console.Out) Console.WriteLine(text); }
     public static void Say(string text) => Print("[Game] " + text);
+
+    // A spot as a player reads it: biome, height above the sea, how far from the start.
+    internal static string Where(Vector3 p)
+    {
+        if (!PlanetPrototype.PlanetApi.Active)
+            return $"{p}, {WorldGenerator.instance.GetBiome(p.x, p.z)}, {p.y - WorldGenerator.Sea:F1} m above the sea, {Mathf.Sqrt(p.x * p.x + p.z * p.z):F0} m from the start temple";
+        PlanetPrototype.PlanetApi.GeneratedSample(p, out float above, out Heightmap.Biome biome);
+        float start = PlanetPrototype.PlanetApi.Radius * (float)Math.Acos(Mathf.Clamp(Vector3.Dot(p.normalized, PlanetPrototype.PlanetApi.StartDirection), -1f, 1f));
+        return $"{p} on the planet (lat/lon {PlanetPrototype.PlanetApi.LatLon(p)}), {biome}, {above:F1} m above the sea, {start:F0} m from the start";
+    }
 
     void Awake() => instance = this;
     public PlayerProfile GetPlayerProfile() => m_playerProfile;

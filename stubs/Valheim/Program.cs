@@ -150,11 +150,13 @@ internal static class Program
                 return;
         }
         if (Me == null) { Game.Say("no character here for " + c[0]); return; }
+        // A popup is modal: the character does nothing else until it is answered.
+        if (UnifiedPopup.IsVisible() && c[0] != "pos" && c[0] != "hover") { Game.Say("a popup is open: yes or no first"); return; }
         Vector3 at = Me.transform.position;
         switch (c[0])
         {
             case "pos":
-                Game.Say($"at {at}, {WorldGenerator.instance.GetBiome(at.x, at.z)}, {at.y - ZoneSystem.instance.m_waterLevel:F1} m above the sea");
+                Game.Say("at " + Game.Where(at));
                 break;
             case "goto":
                 Me.transform.position = Ground(float.Parse(A(1)), float.Parse(A(2)));
