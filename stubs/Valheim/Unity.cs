@@ -24,22 +24,15 @@ namespace UnityEngine
         public override int GetHashCode() => id;
         public override string ToString() => name;
 
-        public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays = false)
+        public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays = false) => Copy(original, parent, null);
+        public static GameObject Instantiate(GameObject original, Vector3 position) => Copy(original, null, position);
+
+        static GameObject Copy(GameObject original, Transform parent, Vector3? position)
         {
             var map = new Dictionary<Object, Object>();
             GameObject copy = original.CopyTree(parent, map);
             copy.name = original.name + "(Clone)";
-            foreach (Component c in map.Values.OfType<Component>()) c.Remap(map);
-            copy.Activate();
-            return copy;
-        }
-
-        public static GameObject Instantiate(GameObject original, Vector3 position)
-        {
-            var map = new Dictionary<Object, Object>();
-            GameObject copy = original.CopyTree(null, map);
-            copy.name = original.name + "(Clone)";
-            copy.transform.position = position;
+            if (position is Vector3 at) copy.transform.position = at;
             foreach (Component c in map.Values.OfType<Component>()) c.Remap(map);
             copy.Activate();
             return copy;
