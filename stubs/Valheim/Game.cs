@@ -119,7 +119,6 @@ public class ItemDrop : MonoBehaviour
         public enum ItemType { Material = 1, Trophy = 13, Tool = 19 }
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
-        public int m_stack = 1;
 
         public class SharedData
         {

@@ -111,8 +111,6 @@ public class ZDO
     public void Set(string key, string v) => Put(key, v ?? "");
     public void Set(string key, byte[] v) => Put(key, v);
     public int GetInt(string key, int otherwise = 0) => Get(key, otherwise);
-    public long GetLong(string key, long otherwise = 0) => Get(key, otherwise);
-    public float GetFloat(string key, float otherwise = 0) => Get(key, otherwise);
     public bool GetBool(string key, bool otherwise = false) => Get(key, otherwise);
     public string GetString(string key, string otherwise = "") => Get(key, otherwise);
     public byte[] GetByteArray(string key, byte[] otherwise = null) => Get(key, otherwise);
@@ -283,7 +281,6 @@ public class ZNet : MonoBehaviour
     public bool IsDedicated() => dedicated;
     public ZNetPeer GetPeer(long uid) => peers.FirstOrDefault(p => p.m_uid == uid);
     public List<PlayerInfo> GetPlayerList() => players;
-    public Vector3 GetReferencePosition() => refPos;
 
     public void SetReferencePosition(Vector3 pos)
     {

@@ -189,9 +189,7 @@ namespace UnityEngine
         internal virtual void Destroyed() => destroyed = true;
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         internal bool awoken, started;
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
@@ -299,7 +297,6 @@ namespace UnityEngine
     {
         static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
         public static float unscaledTime => (float)clock.Elapsed.TotalSeconds;
-        public static float time => unscaledTime;
         public static float deltaTime { get; internal set; } = 0.02f;
     }
 }
