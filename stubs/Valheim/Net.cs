@@ -27,12 +27,14 @@ public class ZPackage
     }
 
     public byte[] GetArray() => stream.ToArray();
-    public void Write(byte v) { stream.Seek(0, SeekOrigin.End); writer.Write(v); }
-    public void Write(int v) { stream.Seek(0, SeekOrigin.End); writer.Write(v); }
-    public void Write(long v) { stream.Seek(0, SeekOrigin.End); writer.Write(v); }
-    public void Write(float v) { stream.Seek(0, SeekOrigin.End); writer.Write(v); }
-    public void Write(bool v) { stream.Seek(0, SeekOrigin.End); writer.Write(v); }
-    public void Write(string v) { stream.Seek(0, SeekOrigin.End); writer.Write(v ?? ""); }
+    // Writes go after what the package already holds.
+    BinaryWriter End { get { stream.Seek(0, SeekOrigin.End); return writer; } }
+    public void Write(byte v) => End.Write(v);
+    public void Write(int v) => End.Write(v);
+    public void Write(long v) => End.Write(v);
+    public void Write(float v) => End.Write(v);
+    public void Write(bool v) => End.Write(v);
+    public void Write(string v) => End.Write(v ?? "");
     public void Write(byte[] v) { Write(v.Length); writer.Write(v); }
     public void Write(ZPackage v) => Write(v.GetArray());
     public void Write(Vector3 v) { Write(v.x); Write(v.y); Write(v.z); }

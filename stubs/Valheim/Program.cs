@@ -107,10 +107,12 @@ internal static class Program
     }
 
     // What the crosshair would pick: the nearest active one within reach.
-    static T Nearest<T>(Func<T, bool> ok = null) where T : class =>
-        GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<T>())
-            .Where(c => Vector3.Distance(((Component)(object)c).transform.position, Me.transform.position) <= Reach && (ok == null || ok(c)))
-            .OrderBy(c => Vector3.Distance(((Component)(object)c).transform.position, Me.transform.position)).FirstOrDefault();
+    static T Nearest<T>(Func<T, bool> ok = null) where T : class
+    {
+        float Away(T c) => Vector3.Distance(((Component)(object)c).transform.position, Me.transform.position);
+        return GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<T>())
+            .Where(c => Away(c) <= Reach && (ok == null || ok(c))).MinBy(Away);
+    }
 
     static Player Me => Player.m_localPlayer;
 
