@@ -185,10 +185,8 @@ internal static class Client
             TempleStones.Apply();
 
             Plugin.Debug(View == null ? "no team" : $"team {View.Id} '{View.Name}': {View.Members.Count} member(s), bosses {string.Join(", ", View.Keys)}");
-            // The refresh depends on the key count. A swap that keeps the count, or a change to no
-            // team, does not refresh.
-            if (old != null && View != null && old.Keys.Count != View.Keys.Count) Bosses.KeysChanged();
-            else if (old == null) Bosses.KeysChanged();
+            // Any change of the team's keys refreshes, as do a first team and a change to no team.
+            if (old == null || View == null || !old.Keys.SetEquals(View.Keys)) Bosses.KeysChanged();
         }
         catch (System.Exception err) { Plugin.Warn("state: " + err.Message); }
     }
