@@ -116,6 +116,8 @@ internal static class Program
 
     static Player Me => Player.m_localPlayer;
 
+    static PieceTable Hammer => ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+
     static Vector3 Ground(float x, float z) => new Vector3(x, WorldGenerator.instance.GetHeight(x, z), z);
 
     static string Costs(Piece p) => string.Join(", ", p.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
@@ -166,13 +168,11 @@ internal static class Program
                 Game.Say("at " + Me.transform.position);
                 break;
             case "pieces":
-                PieceTable table = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
-                foreach (GameObject go in table.m_pieces)
+                foreach (GameObject go in Hammer.m_pieces)
                     Game.Say($"  {go.name}: {l.Localize(go.GetComponent<Piece>().m_name)} - {Costs(go.GetComponent<Piece>())}");
                 break;
             case "build":
-                GameObject prefab = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces
-                    .FirstOrDefault(p => p.name.Equals(A(1), StringComparison.OrdinalIgnoreCase));
+                GameObject prefab = Hammer.m_pieces.FirstOrDefault(p => p.name.Equals(A(1), StringComparison.OrdinalIgnoreCase));
                 if (prefab == null) { Game.Say("the hammer has no piece " + A(1)); break; }
                 Me.selected = prefab;
                 Me.UpdatePlacementGhost(c.Length > 3 ? Ground(float.Parse(A(2)), float.Parse(A(3))) : Ground(at.x, at.z + 3f));
