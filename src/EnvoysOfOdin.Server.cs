@@ -202,8 +202,8 @@ namespace EnvoysOfOdin
 				long player = package.ReadLong();
 				string name = package.ReadString();
 				ulong party = (ulong)package.ReadLong();
-				bool firstTime = package.ReadBool();
-				bool wantsStart = package.ReadBool();
+				bool wantStart = package.ReadBool();
+				bool afterDeath = package.ReadBool();
 				if(player == 0) return;
 
 				peers[sender] = (player, name);
@@ -220,13 +220,13 @@ namespace EnvoysOfOdin
 				SendState(sender, team);
 				if(team.Owner == player) SendAsks(player);
 
-				if(firstTime)
+				if(wantStart)
 				{
-					waitingStart.Add((sender, player, wantsStart));
+					waitingStart.Add((sender, player, afterDeath));
 					AnswerWaiting();
 				}
 				Plugin.Debug("hello: " + name + " (" + player + ") in team " + team.Id + " '" + team.Name + "' of " + team.Members.Count
-					+ (party != 0 ? ", party " + party : "") + (firstTime ? ", wants a start" : ""));
+					+ (party != 0 ? ", party " + party : "") + (wantStart ? ", wants a start" : ""));
 			}
 			catch(Exception err) { Plugin.Warn("hello: " + err.Message); }
 		}
@@ -246,7 +246,7 @@ namespace EnvoysOfOdin
 				FindMeadows();
 				if(meadows == null) return; // still searching; whoever waits gets their answer later
 			}
-			foreach((long peer, long player, bool wants) in waitingStart.ToList())
+			foreach((long peer, long player, bool afterDeath) in waitingStart.ToList())
 			{
 				TeamData team = ledger.TeamOf(player);
 				if(team == null) { SendStart(peer, false, Vector3.zero); continue; }
@@ -263,7 +263,7 @@ namespace EnvoysOfOdin
 				}
 				if(!team.HasStart) { SendStart(peer, false, Vector3.zero); continue; }
 				// Whoever joins a team that already has a start begins near it.
-				Vector3 mine = StartMeadows.Near(surface, team.Start, random, team.Members.Count > 1 || wants ? 2f : 0f, Plugin.MemberSpread.Value);
+				Vector3 mine = StartMeadows.Near(surface, team.Start, random, team.Members.Count > 1 || afterDeath ? 2f : 0f, Plugin.MemberSpread.Value);
 				SendStart(peer, true, mine);
 			}
 			waitingStart.Clear();
@@ -279,7 +279,7 @@ namespace EnvoysOfOdin
 
 		private static readonly UnityEngine.Vector3 StorePosition = new UnityEngine.Vector3(-987650, 0, 987650);
 		private static readonly Dictionary<long, (long Player, string Name)> peers = new Dictionary<long, (long, string)>();
-		private static readonly List<(long Peer, long Player, bool WantsStart)> waitingStart = new List<(long, long, bool)>();
+		private static readonly List<(long Peer, long Player, bool AfterDeath)> waitingStart = new List<(long, long, bool)>();
 		private static readonly System.Random random = new System.Random();
 
 		private static void FindMeadows()
