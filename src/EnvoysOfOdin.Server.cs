@@ -381,7 +381,7 @@ namespace EnvoysOfOdin
 				{
 					Message(requester, "eoo_msg_accepted", ownerName);
 					string who = team.NameOf(requester);
-					foreach((long member, _) in team.Members.Where(m => m.Item1 != requester)) Message(member, "eoo_msg_joined", who);
+					foreach((long member, _) in team.Members.Where(m => m.Who != requester)) Message(member, "eoo_msg_joined", who);
 					if(before != null && before != team && ledger.Teams.ContainsKey(before.Id)) Broadcast(before);
 				}
 				else Message(requester, "eoo_msg_declined", ownerName);

@@ -376,7 +376,7 @@ namespace EnvoysOfOdin
             {
                 TeamView view = Client.View;
                 t.Append("\n$eoo_yourteam: ").Append(view.Name);
-                t.Append("\n$eoo_members: ").Append(string.Join(", ", view.Members.Select(m => m.Item2)));
+                t.Append("\n$eoo_members: ").Append(string.Join(", ", view.Members.Select(m => m.Named)));
                 // Distinct, because several keys can give the same boss name.
                 var have = Bosses.Keys.Where(k => view.Keys.Contains(k)).Select(k => l.Localize(Bosses.BossName(k))).Distinct().ToList();
                 t.Append("\n$eoo_bosses: ").Append(have.Count > 0 ? string.Join(", ", have) : "$eoo_none");

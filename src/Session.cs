@@ -45,7 +45,7 @@ internal sealed class Ledger
   internal readonly HashSet<string> Legacy = [];
   internal bool LegacyTaken;
   // Asked, and not answered yet: player -> (team, name).
-  internal readonly Dictionary<long, (int, string)> Pending = [];
+  internal readonly Dictionary<long, (int Team, string Name)> Pending = [];
 
   internal TeamData TeamOf(long player)
     => PlayerTeam.TryGetValue(player, out int id) && Teams.TryGetValue(id, out var t) ? t : null;
@@ -122,7 +122,7 @@ internal sealed class Ledger
     if (team.Members.Count == 0)
     {
       Teams.Remove(team.Id);
-      foreach (long gone in Pending.Where(p => p.Value.Item1 == team.Id).Select(p => p.Key).ToList())
+      foreach (long gone in Pending.Where(p => p.Value.Team == team.Id).Select(p => p.Key).ToList())
         Pending.Remove(gone);
     }
     else if (team.Owner == player)
@@ -140,7 +140,7 @@ internal sealed class Ledger
     if (!Teams.TryGetValue(teamId, out var team)) return RequestResult.NoTeam;
     if (team.Has(player)) return RequestResult.AlreadyMember;
     // Asking the same team twice is refused; asking a different team falls through and overwrites.
-    if (Pending.TryGetValue(player, out var already) && already.Item1 == teamId) return RequestResult.AlreadyAsked;
+    if (Pending.TryGetValue(player, out var already) && already.Team == teamId) return RequestResult.AlreadyAsked;
     Pending[player] = (teamId, name ?? "");
     return RequestResult.Sent;
   }
@@ -150,7 +150,7 @@ internal sealed class Ledger
   {
     team = null;
     // Only the receiving team's owner may answer. On any failure, team is null and the ask stays.
-    if (!Pending.TryGetValue(player, out var asked) || !Teams.TryGetValue(asked.Item1, out team) ||
+    if (!Pending.TryGetValue(player, out var asked) || !Teams.TryGetValue(asked.Team, out team) ||
         team.Owner != owner)
     {
       team = null;
@@ -158,13 +158,13 @@ internal sealed class Ledger
     }
     // The ask is removed whether accepted or declined.
     Pending.Remove(player);
-    if (accept) Move(player, asked.Item2, team);
+    if (accept) Move(player, asked.Name, team);
     return true;
   }
 
   internal List<(long Who, string Named, int Team)> AsksFor(long owner)
-    => Pending.Where(p => Teams.TryGetValue(p.Value.Item1, out var t) && t.Owner == owner)
-      .Select(p => (p.Key, p.Value.Item2, p.Value.Item1)).ToList();
+    => Pending.Where(p => Teams.TryGetValue(p.Value.Team, out var t) && t.Owner == owner)
+      .Select(p => (p.Key, p.Value.Name, p.Value.Team)).ToList();
 
   /// Leaving a team with others in it founds a team of one that keeps the old team's start;
   /// the bosses stay with the team left.
@@ -236,8 +236,8 @@ internal sealed class Ledger
     foreach (var asked in Pending)
     {
       p.Write(asked.Key);
-      p.Write(asked.Value.Item1);
-      p.Write(asked.Value.Item2 ?? "");
+      p.Write(asked.Value.Team);
+      p.Write(asked.Value.Name ?? "");
     }
   }
 
@@ -281,7 +281,7 @@ internal sealed class TeamView
   internal int Id;
   internal string Name = "";
   internal long Owner;
-  internal readonly List<(long, string)> Members = [];
+  internal readonly List<(long Who, string Named)> Members = [];
   internal readonly HashSet<string> Keys = [];
   internal int Asks;
 

@@ -155,7 +155,7 @@ public class WireRules
         TeamView.Write(p, team, new HashSet<string> { "defeated_gdking" }, 2);
         TeamView v = TeamView.Read(new ZPackage(p.GetArray()));
         Assert.Equal((4, 9L, "Nine", 2), (v.Id, v.Owner, v.Name, v.Asks));
-        Assert.Equal(new[] { "Nine", "Eight" }, v.Members.Select(m => m.Item2));
+        Assert.Equal(new[] { "Nine", "Eight" }, v.Members.Select(m => m.Named));
         Assert.Equal(new[] { "defeated_gdking" }, v.Keys);
         var other = new ZPackage();
         other.Write((byte)(TeamView.Format + 1));
