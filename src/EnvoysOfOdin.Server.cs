@@ -3,10 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-using BepInEx;
-
-using HarmonyLib;
-
 using UnityEngine;
 
 namespace EnvoysOfOdin
@@ -277,7 +273,7 @@ namespace EnvoysOfOdin
 			ZRoutedRpc.instance.InvokeRoutedRPC(peer, "EoO_Start", p);
 		}
 
-		private static readonly UnityEngine.Vector3 StorePosition = new UnityEngine.Vector3(-987650, 0, 987650);
+		private static readonly Vector3 StorePosition = new Vector3(-987650, 0, 987650);
 		private static readonly Dictionary<long, (long Player, string Name)> peers = new Dictionary<long, (long, string)>();
 		private static readonly List<(long Peer, long Player, bool AfterDeath)> waitingStart = new List<(long, long, bool)>();
 		private static readonly System.Random random = new System.Random();
@@ -435,7 +431,7 @@ namespace EnvoysOfOdin
 		{
 			StartMeadows found = new StartMeadows(surface);
 			int origin = surface.Cell(start);
-			if(!(origin >= 0)) return found;
+			if(origin < 0) return found;
 			if(!surface.Sample(origin, out _, out float up, out _) || up < LandMargin)
 			{
 				// The start itself is not on land: look for dry land around it, or there is no land to walk at all.
@@ -445,7 +441,7 @@ namespace EnvoysOfOdin
 				surface.Neighbours(origin, around);
 				foreach(int next in around)
 				{
-					if(!(surface.Sample(next, out _, out float above, out _))) continue;
+					if(!surface.Sample(next, out _, out float above, out _)) continue;
 					if(above > best) { best = above; near = next; }
 				}
 				if(near < 0 || best < LandMargin) return found;

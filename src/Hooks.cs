@@ -78,8 +78,7 @@ internal static class Hooks
       // The ground height is applied only on a flat world.
       if (!Planet.Active && ZoneSystem.instance.GetGroundHeight(start, out float g)) start.y = g;
       // On a planet, up is away from its centre rather than world up.
-      point = start + UnityEngine.Vector3.up * (Planet.Active ? 0f : 1f);
-      if (Planet.Active) point = start + Planet.Up(start) * 1f;
+      point = start + (Planet.Active ? Planet.Up(start) : Vector3.up);
       __result = true;
       // The answer is released only once it has been used, or in the catch below, so a failure
       // never leaves the client waiting.
@@ -108,12 +107,12 @@ internal static class Hooks
       if (nview == null || !nview.IsValid() || !nview.IsOwner() || ZRoutedRpc.instance == null ||
           !ZNet.instance) return;
 
-      var ZDO = nview.GetZDO();
+      var zdo = nview.GetZDO();
       var hit = new List<string>();
       // The ZDO marks each attacker by name. Players with an empty name are skipped.
       foreach (ZNet.PlayerInfo p in ZNet.instance.GetPlayerList())
         if (!string.IsNullOrEmpty(p.m_name) &&
-            ZDO.GetBool(ZDOVars.s_attackers + p.m_name, false)) hit.Add(p.m_name);
+            zdo.GetBool(ZDOVars.s_attackers + p.m_name, false)) hit.Add(p.m_name);
 
       // The layout is tag 3, key, name, position, count, then names; the server's reader must
       // follow the same order.
@@ -131,12 +130,11 @@ internal static class Hooks
   }
 
   /// A stand on a team's stone, or any stand when the rules say temples need the kill.
-  static bool OursOrTemple(ItemStand stand, out StoneMark mark)
+  static bool OursOrTemple(ItemStand stand)
   {
-    mark = stand.GetComponentInParent<StoneMark>();
     // Any stand on a team stone counts, and every other stand counts only when the rules require
     // the kill.
-    return mark != null || Client.Rules.TempleNeedsKill;
+    return stand.GetComponentInParent<StoneMark>() != null || Client.Rules.TempleNeedsKill;
   }
 
   /// Another team's stone refuses; an unearned power cannot be taken.
@@ -158,7 +156,7 @@ internal static class Hooks
     // Holding, or a stand with nothing on it, goes on to the game's handling; the earned check
     // applies only to taking an attached power.
     if (!__instance.HaveAttachment() || hold) return true;
-    if (OursOrTemple(__instance, out _) && !Bosses.Earned(__instance.m_guardianPower.name))
+    if (OursOrTemple(__instance) && !Bosses.Earned(__instance.m_guardianPower.name))
     {
       string boss = Localization.instance.Localize(Bosses.BossName(Bosses.KeyOf(__instance.m_guardianPower.name)));
       user.Message(MessageHud.MessageType.Center, Words.T("eoo_msg_notearned", boss));
@@ -195,7 +193,7 @@ internal static class Hooks
                  Words.T("eoo_msg_notmember", Pieces.TeamNameOf(stone.nview));
       return;
     }
-    if (__instance.HaveAttachment() && OursOrTemple(__instance, out _) &&
+    if (__instance.HaveAttachment() && OursOrTemple(__instance) &&
         !Bosses.Earned(__instance.m_guardianPower.name))
     {
       string boss = Localization.instance.Localize(Bosses.BossName(Bosses.KeyOf(__instance.m_guardianPower.name)));

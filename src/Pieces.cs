@@ -59,7 +59,7 @@ namespace EnvoysOfOdin
             }
             if (Ledger == null)
             {
-                Ledger = new GameObject("EoO_Ledger");
+                Ledger = new GameObject(Server.StorePrefab);
                 Ledger.transform.SetParent(holder.transform, false);
                 // Persistent, so the ledger's ZDO is saved with the world.
                 Ledger.AddComponent<ZNetView>().m_persistent = true;
@@ -214,7 +214,7 @@ namespace EnvoysOfOdin
             // database or new prefabs force a reapply even when the text is the same.
             string sig = rules.RecipesKey + "|" + ObjectDB.instance.GetInstanceID() + "|" + Stones.Count + "|" + (Shrine != null);
             if (sig == applied) { return; }
-            var shrine = Requirements(rules.ShrineRecipe, ((BepInEx.Configuration.ConfigEntry<string>)Plugin.ShrineRecipe)?.DefaultValue as string);
+            var shrine = Requirements(rules.ShrineRecipe, Plugin.ShrineRecipe?.DefaultValue as string);
             // With no usable recipe the prefab keeps the costs it came with.
             if (Shrine != null && shrine != null) { Shrine.GetComponent<Piece>().m_resources = shrine; }
             var log = new StringBuilder("costs: shrine " + Describe(shrine));
@@ -223,7 +223,7 @@ namespace EnvoysOfOdin
                 string key = Bosses.KeyOf(stone.GetComponent<StoneMark>().Power);
                 string text = RecipeText.StoneFor(key, rules.StoneRecipes, rules.StoneRecipe);
                 // The fallback is this stone's built-in default, not the host's text.
-                string fallback = RecipeText.StoneFor(key, DefaultStoneRecipes, ((BepInEx.Configuration.ConfigEntry<string>)Plugin.StoneRecipe)?.DefaultValue as string);
+                string fallback = RecipeText.StoneFor(key, DefaultStoneRecipes, Plugin.StoneRecipe?.DefaultValue as string);
                 var r = Requirements(text, fallback);
                 if (r != null) { stone.GetComponent<Piece>().m_resources = r; }
                 log.Append("; " + stone.name + " (" + (key ?? "?") + ") " + Describe(r));
@@ -251,10 +251,8 @@ namespace EnvoysOfOdin
         private static Piece.Requirement[] Requirements(string recipe, string fallback)
         {
             var list = new List<Piece.Requirement>();
-            foreach (var part in RecipeText.Parse(recipe))
+            foreach ((string name, int amount) in RecipeText.Parse(recipe))
             {
-                string name = part.Item1;
-                int amount  = part.Item2;
                 ItemDrop item = ObjectDB.instance.GetItemPrefab(name)?.GetComponent<ItemDrop>();
                 if (item == null) { Plugin.Warn("recipe: no item '" + name + "' in the game (the setting's value: '" + recipe + "')"); continue; }
                 // m_recover gives the materials back when the piece is taken down.

@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using BepInEx;
-using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using UnityEngine;
 
 namespace EnvoysOfOdin
 {
@@ -184,7 +181,7 @@ namespace EnvoysOfOdin
         }
 
         //   key - the boss's defeated_* key; own - its config entries; general - the [Shrine]'s StoneRecipe.
-        internal static string StoneFor(string key, System.Collections.Generic.IDictionary<string, string> own, string general)
+        internal static string StoneFor(string key, IDictionary<string, string> own, string general)
         {
             // The boss's own line wins only when it yields at least one usable entry. A null key
             // or dictionary, a missing key, or a blank or all-invalid line falls back to the
