@@ -8,7 +8,7 @@ namespace EnvoysOfOdin;
 // host at game start, the join ask popup, and the record of the host's rules.
 internal static class Client
 {
-    internal static TeamView View;       // this server with its members, asks and deaths
+    internal static TeamView View;       // the team on this server, with its members, keys and asks
 
     // --- the record of the host's rules (what the menu shows; recipes applied when they change) ---
     internal static HostRules Rules = new HostRules();

@@ -312,8 +312,8 @@ namespace EnvoysOfOdin
 				string key = package.ReadString().ToLowerInvariant();
 				string nice = package.ReadString();
 				Vector3 where = package.ReadVector3();
-				HashSet<string> around = new HashSet<string>();
-				for(int n = package.ReadInt(); n > 0; n--) around.Add(package.ReadString());
+				HashSet<string> hitBy = new HashSet<string>();
+				for(int n = package.ReadInt(); n > 0; n--) hitBy.Add(package.ReadString());
 				if(!Bosses.IsBossKey(key)) return;
 
 				HashSet<long> fighters = Access.Participants(
@@ -321,7 +321,7 @@ namespace EnvoysOfOdin
 					{
 						bool at = Position(pair.Key, out Vector3 point);
 						return new Access.Fighter { Player = pair.Value.Player, Name = pair.Value.Name, Online = Online(pair.Key), HasPosition = at, Position = point };
-					}).ToList(), around, where, Plugin.NearRadius.Value);
+					}).ToList(), hitBy, where, Plugin.NearRadius.Value);
 
 				List<TeamData> changed = ledger.Credit(fighters, key);
 				if(changed.Count > 0) Save();

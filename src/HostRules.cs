@@ -31,7 +31,7 @@ namespace EnvoysOfOdin
 
         internal static HostRules Local()
         {
-            // Before the settings are bound, the field initialisers below are used as they are.
+            // Before the settings are bound, the field initialisers above are used as they are.
             if (Plugin.RandomStart == null) { return new HostRules(); }
             return new HostRules
             {

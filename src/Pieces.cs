@@ -156,8 +156,8 @@ namespace EnvoysOfOdin
             var piece = go.GetComponent<Piece>() ?? go.AddComponent<Piece>();
             piece.m_name = "$" + word;
             piece.m_description = "$eoo_stone_desc";
-            var keys = stand.m_supportedItems.FirstOrDefault(i => i != null);
-            var icons = keys?.m_itemData?.m_shared?.m_icons;
+            var item = stand.m_supportedItems.FirstOrDefault(i => i != null);
+            var icons = item?.m_itemData?.m_shared?.m_icons;
             // Without an item icon, the shrine's icon is used; with no shrine either, the icon is
             // null.
             piece.m_icon = icons != null && icons.Length > 0 ? icons[0] : (Shrine != null ? Shrine.GetComponent<Piece>().m_icon : null);
