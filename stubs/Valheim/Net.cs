@@ -38,6 +38,7 @@ public class ZPackage
     public void Write(byte[] v) { Write(v.Length); writer.Write(v); }
     public void Write(ZPackage v) => Write(v.GetArray());
     public void Write(Vector3 v) { Write(v.x); Write(v.y); Write(v.z); }
+    public void Write(ZDOID id) { Write(id.UserID); Write((int)id.ID); }
     public byte ReadByte() => reader.ReadByte();
     public int ReadInt() => reader.ReadInt32();
     public long ReadLong() => reader.ReadInt64();
@@ -47,6 +48,7 @@ public class ZPackage
     public byte[] ReadByteArray() => reader.ReadBytes(ReadInt());
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
     public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
+    public ZDOID ReadZDOID() => new ZDOID(ReadLong(), (uint)ReadInt());
 
     // A routed call's argument by its type, as ZRoutedRpc sends it.
     internal void WriteObject(object v)
@@ -120,7 +122,7 @@ public class ZDO
     // The whole ZDO, as it goes over the wire and into the world file.
     internal void Write(ZPackage p)
     {
-        p.Write(m_uid.UserID); p.Write((int)m_uid.ID); p.Write(prefab); p.Write(m_position); p.Write(owner); p.Write(persistent);
+        p.Write(m_uid); p.Write(prefab); p.Write(m_position); p.Write(owner); p.Write(persistent);
         p.Write(data.Count);
         foreach (var (key, v) in data)
         {
@@ -178,7 +180,7 @@ public class ZDOMan
     // A ZDO from another process, or from the world file, is taken as it is; it is not sent back.
     internal ZDO Apply(ZPackage p)
     {
-        var id = new ZDOID(p.ReadLong(), (uint)p.ReadInt());
+        ZDOID id = p.ReadZDOID();
         if (!m_objectsByID.TryGetValue(id, out ZDO z)) m_objectsByID[id] = z = new ZDO { m_uid = id };
         z.Read(p);
         return z;
@@ -437,7 +439,7 @@ internal static class Net
                 Forward(link, type, data);
                 break;
             case 'D':
-                ZDOMan.instance.Forget(new ZDOID(p.ReadLong(), (uint)p.ReadInt()));
+                ZDOMan.instance.Forget(p.ReadZDOID());
                 Forward(link, type, data);
                 break;
         }
@@ -456,7 +458,7 @@ internal static class Net
         foreach (ZDO z in man.dirty) foreach (Link l in links) Send(l, 'Z', Zdo(z));
         foreach (ZDOID id in man.destroyed)
         {
-            var p = new ZPackage(); p.Write(id.UserID); p.Write((int)id.ID);
+            var p = new ZPackage(); p.Write(id);
             foreach (Link l in links) Send(l, 'D', p.GetArray());
         }
         man.dirty.Clear();

@@ -46,7 +46,7 @@ internal static class Program
         rpc.Register<string>("GiveItem", (sender, item) => { Player.m_localPlayer?.Add(item, 1); Game.Say("picked up " + item); });
         rpc.Register<ZPackage>("Kill", (sender, p) =>
         {
-            var id = new ZDOID(p.ReadLong(), (uint)p.ReadInt());
+            ZDOID id = p.ReadZDOID();
             if (ZNetScene.instance.instances.TryGetValue(id, out ZNetView v) && v != null) v.GetComponent<Character>()?.Die(p.ReadLong());
         });
 
@@ -220,7 +220,7 @@ internal static class Program
                 if (c[0] == "hit") { zdo.Set(ZDOVars.s_attackers + Game.instance.GetPlayerProfile().GetName(), true); Game.Say("you hit " + l.Localize(foe.m_name)); break; }
                 if (zdo.IsOwner()) { foe.Die(ZNet.GetUID()); break; }
                 var kill = new ZPackage();
-                kill.Write(zdo.m_uid.UserID); kill.Write((int)zdo.m_uid.ID); kill.Write(ZNet.GetUID());
+                kill.Write(zdo.m_uid); kill.Write(ZNet.GetUID());
                 ZRoutedRpc.instance.InvokeRoutedRPC(zdo.GetOwner(), "Kill", kill);
                 break;
             case "die": Me.Die(0); break;
