@@ -375,7 +375,7 @@ public class Game : MonoBehaviour
         if (!PlanetPrototype.PlanetApi.Active)
             return $"{p}, {WorldGenerator.instance.GetBiome(p.x, p.z)}, {p.y - WorldGenerator.Sea:F1} m above the sea, {Mathf.Sqrt(p.x * p.x + p.z * p.z):F0} m from the start temple";
         PlanetPrototype.PlanetApi.GeneratedSample(p, out float above, out Heightmap.Biome biome);
-        float start = PlanetPrototype.PlanetApi.Radius * (float)Math.Acos(Mathf.Clamp(Vector3.Dot(p.normalized, PlanetPrototype.PlanetApi.StartDirection), -1f, 1f));
+        float start = PlanetPrototype.PlanetApi.Radius * PlanetPrototype.PlanetApi.Angle(p, PlanetPrototype.PlanetApi.StartDirection);
         return $"{p} on the planet (lat/lon {PlanetPrototype.PlanetApi.LatLon(p)}), {biome}, {above:F1} m above the sea, {start:F0} m from the start";
     }
 

@@ -35,7 +35,7 @@ namespace PlanetPrototype
             return new Vector3((float)(Math.Cos(la) * Math.Cos(lo)), (float)Math.Sin(la), (float)(Math.Cos(la) * Math.Sin(lo))) * (Radius + aboveSea);
         }
 
-        static float Angle(Vector3 a, Vector3 b) => (float)Math.Acos(Mathf.Clamp(Vector3.Dot(a.normalized, b.normalized), -1f, 1f));
+        internal static float Angle(Vector3 a, Vector3 b) => (float)Math.Acos(Mathf.Clamp(Vector3.Dot(a.normalized, b.normalized), -1f, 1f));
 
         // The height above the sea and the biome in a direction.
         public static bool GeneratedSample(Vector3 direction, out float height, out Heightmap.Biome biome)

@@ -471,8 +471,9 @@ internal static class Net
         var pkg = new ZPackage();
         pkg.Write(list.Count);
         foreach (var info in list) { pkg.Write(info.m_name); pkg.Write(info.m_position); }
-        if (pkg.GetArray().SequenceEqual(lastPlayers)) return;
-        lastPlayers = pkg.GetArray();
+        byte[] players = pkg.GetArray();
+        if (players.SequenceEqual(lastPlayers)) return;
+        lastPlayers = players;
         net.players = list;
         ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "PlayerList", pkg);
     }
